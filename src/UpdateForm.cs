@@ -11,7 +11,7 @@ namespace WelbeVex;
 /// </summary>
 internal sealed class UpdateForm : Form
 {
-    private const string BaseUrl = "https://launcher-updates.example/updates/";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("SELLAFEN_UPDATE_URL") ?? "https://launcher-updates.example/updates/";
     private const string BootstrapVersion = "0.77.0";
     /// <summary>
     /// One shared client for all requests; the ten-minute timeout covers the whole download,
@@ -386,7 +386,8 @@ internal sealed class UpdateForm : Form
             statusLabel.Text = "Установка обновления...";
             // The exe is moved into place before the version file is written; if the write fails,
             // the next run sees a mismatch and reinstalls.
-            File.Move(temp, LauncherPath, overwrite: true);
+            if (File.Exists(LauncherPath)) File.Delete(LauncherPath);
+            File.Move(temp, LauncherPath);
             File.WriteAllText(VersionPath, manifest.Version);
             BootstrapLog.Write("Launcher version " + manifest.Version + " installed successfully.", null);
             SetProgress(1);
@@ -462,15 +463,15 @@ internal sealed class UpdateForm : Form
         // Content-Length takes priority; the manifest size is only a fallback. If both are 0, only
         // the downloaded amount is shown.
         var total = response.Content.Headers.ContentLength ?? manifest.Size;
-        await using var input = await response.Content.ReadAsStreamAsync();
-        await using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, true);
+        using var input = await response.Content.ReadAsStreamAsync();
+        using var output = new FileStream(destination, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, true);
         var buffer = new byte[64 * 1024];
         long downloaded = 0;
         while (true)
         {
-            var read = await input.ReadAsync(buffer);
+            var read = await input.ReadAsync(buffer, 0, buffer.Length);
             if (read <= 0) break;
-            await output.WriteAsync(buffer.AsMemory(0, read));
+            await output.WriteAsync(buffer, 0, read);
             downloaded += read;
             // Example: 5,242,880 of 20,971,520 bytes gives 0.25, shown as "25%" and "5.0 MB / 20.0
             // MB".
@@ -492,7 +493,7 @@ internal sealed class UpdateForm : Form
 
     private void SetProgress(double progress)
     {
-        progress = Math.Clamp(progress, 0d, 1d);
+        progress = Math.Max(0d, Math.Min(progress, 1d));
         var width = progressTrack.ClientSize.Width;
         // Before layout the track has no width yet, so the call does nothing and the bar keeps its
         // old width.
@@ -505,7 +506,8 @@ internal sealed class UpdateForm : Form
         using var stream = File.OpenRead(file);
         // The hash is lowercase hex to match the manifest value, which was lowercased when it was
         // loaded.
-        var hash = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
+        using var sha = SHA256.Create();
+        var hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
         return string.Equals(hash, expected, StringComparison.OrdinalIgnoreCase);
     }
 
