@@ -10,6 +10,7 @@ public sealed class UpdateFormTests : IDisposable
 {
     private static readonly TestServer Server = new();
     private static readonly byte[] Launcher = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SellafenLauncher.exe"));
+    private readonly string home = Path.Combine(Path.GetTempPath(), "welbevex-" + Guid.NewGuid().ToString("N"));
     private UpdateForm? form;
 
     static UpdateFormTests()
@@ -21,7 +22,6 @@ public sealed class UpdateFormTests : IDisposable
     public UpdateFormTests()
     {
         // Mono takes LocalApplicationData from XDG_DATA_HOME, so each test gets an empty install folder.
-        var home = Path.Combine(Path.GetTempPath(), "welbevex-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
         Server.Files.Clear();
@@ -29,7 +29,11 @@ public sealed class UpdateFormTests : IDisposable
         Server.DownloadGate = null;
     }
 
-    public void Dispose() => form?.Dispose();
+    public void Dispose()
+    {
+        form?.Dispose();
+        Directory.Delete(home, true);
+    }
 
     private static string InstallDirectory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Sellafen", "Launcher");
