@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -182,8 +181,7 @@ public sealed class UpdateFormTests : IDisposable
 
         Assert.True(form!.IsDisposed);
         var marker = Path.Combine(InstallDirectory, "launcher-started.txt");
-        var watch = Stopwatch.StartNew();
-        while (!File.Exists(marker) && watch.Elapsed < TimeSpan.FromSeconds(30)) Thread.Sleep(50);
+        PumpUntil(() => File.Exists(marker));
         Assert.True(File.Exists(marker));
     }
 
